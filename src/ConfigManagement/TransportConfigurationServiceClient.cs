@@ -8,6 +8,8 @@ using Brarovo.Front.Api.CloudApi.Client.Contracts.Exceptions;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.iikoTransport.Client;
 using Brarovo.Front.ConfigManagement.Common;
+using Brarovo.Front.ConfigManagement.Extensions;
+using iikoTransport.Utils;
 
 namespace Brarovo.Front.ConfigManagement
 {
@@ -195,10 +197,9 @@ namespace Brarovo.Front.ConfigManagement
       {
          // The response is ignored; only the request itself matters. ModuleId is a string here,
          // unlike the int ids used elsewhere.
-         var req = new Request("/api/v1/front-plugins/get-settings", new { ModuleId = "startup" });
-         string contentType = null; // Avoid `application/octet-stream` anomaly, that detects it's always provided.
+         var req = new Request(new CallSettings(), "/api/v1/front-plugins/get-settings", new { ModuleId = "startup" }.ToJson());
 
-         await CloudApiRequest.SendAsync(req, contentType).ConfigureAwait(false);
+         await Task.Run(() => CloudApiHelper.CallCloudConnector(req), token).WithCancellation(token).ConfigureAwait(false);
       }
    }
 }
