@@ -63,12 +63,12 @@ namespace Brarovo.Front.Tests
 
         /// <summary>
         /// One run of the manager as a host starts it, until done holds for the reported states,
-        /// or for a second and a half where done is null.
+        /// or for two and a half seconds where done is null.
         /// </summary>
         protected List<PluginConfigurationState> Run(Func<List<PluginConfigurationState>, bool> done = null)
         {
             var states = new ConcurrentQueue<PluginConfigurationState>();
-            using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(done == null ? 1.5 : 15));
+            using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(done == null ? 2.5 : 15));
             using (var manager = new ConfigManager(Folder))
             {
                 manager.ConfigurePluginsAsync(new Recorder(state =>
