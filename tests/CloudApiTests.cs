@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Net;
 using Brarovo.Front.Api.CloudApi.Client;
 using Brarovo.Front.Api.CloudApi.Client.Contracts;
@@ -34,7 +33,7 @@ namespace Brarovo.Front.Tests
 
             Assert.Throws<ArgumentNullException>(() => CloudApiHelper.CallCloudConnector(null));
 
-            File.WriteAllText(Path.Combine(Folder, "cloud.json"), "{\"ExchangeDisabled\": true}");
+            EditCloud(cloud => cloud["ExchangeDisabled"] = true);
             Assert.Throws<ExchangeDisabledException>(() => CloudApiHelper.CallCloudConnector(Request("/api/v1/front-plugins/get-settings")));
         }
 
@@ -51,7 +50,7 @@ namespace Brarovo.Front.Tests
                 Assert.Equal(HttpStatusCode.NotFound, http.StatusCode);
                 Assert.Contains("/unknown", http.ResponseBody);
 
-                File.WriteAllText(Path.Combine(Folder, "cloud.json"), "{\"ExchangeDisabled\": true}");
+                EditCloud(cloud => cloud["ExchangeDisabled"] = true);
                 Assert.Throws<ExchangeDisabledException>(() => client.CallWeb("/unknown", new { ModuleId = 1 }));
             }
         }
