@@ -36,11 +36,11 @@ namespace Brarovo.Front.Tests
             Baseline();
             EditCloud(cloud => cloud["1"]["Config"]["Greeting"] = "Hola");
 
-            Assert.Equal(new[] { PendingEngineUpdate }, Run(states => states.Any()));
-            Assert.Contains("value=\"Hola\"", File.ReadAllText(Path.Combine(Folder, "P1.dll.config")));
-            Assert.Equal("PendingEngineUpdate", (string)Cloud["1"]["State"]);
-
             Assert.Equal(new[] { Updated }, Run(states => states.Any()));
+            Assert.Contains("value=\"Hola\"", File.ReadAllText(Path.Combine(Folder, "P1.dll.config")));
+            Assert.Equal("Updated", (string)Cloud["1"]["State"]);
+
+            Assert.Equal(new[] { PendingEngineUpdate }, Run(states => states.Any()));
 
             EditCloud(cloud => cloud["1"]["ForceRestart"] = true);
             Assert.Equal(new[] { PendingRestart }, Run(states => states.Any()));
@@ -63,7 +63,7 @@ namespace Brarovo.Front.Tests
             Assert.Equal(new[] { Error }, Run(states => states.Any()));
 
             EditCloud(cloud => cloud["1"]["OverwriteToken"] = details["Fingerprint"]);
-            Assert.Equal(new[] { PendingEngineUpdate }, Run(states => states.Any()));
+            Assert.Equal(new[] { Updated }, Run(states => states.Any()));
             Assert.Contains("Hola", File.ReadAllText(config));
         }
 
@@ -91,6 +91,19 @@ namespace Brarovo.Front.Tests
 
             Assert.Empty(Cloud.Properties());
             Assert.Empty(Directory.GetFiles(Path.Combine(Folder, "schema-cache")));
+        }
+
+        [Fact]
+        public async Task ResolvesUnconfigurablePluginAgainOnNextRun()
+        {
+            var assembly = AddPlugin(3, config: null);
+            using var manager = new ConfigManager(Folder);
+            await manager.ConfigurePluginsAsync(token: new CancellationTokenSource(500).Token);
+
+            File.WriteAllText(assembly + ".config", Settings);
+            await manager.ConfigurePluginsAsync(token: new CancellationTokenSource(2500).Token);
+
+            Assert.NotNull(Cloud["3"]?["SchemaHash"]);
         }
 
         [Fact]

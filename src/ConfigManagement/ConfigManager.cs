@@ -262,8 +262,8 @@ namespace Brarovo.Front.ConfigManagement
                 providerCache.ResetFingerprint(plugin);
 
                 // restart takes priority. Otherwise a true result from Apply means
-                // PendingEngineUpdate, and false means Updated.
-                var state = restart ? PluginConfigurationState.PendingRestart : configUpdated ? PluginConfigurationState.PendingEngineUpdate : PluginConfigurationState.Updated;
+                // Updated, and false means PendingEngineUpdate.
+                var state = restart ? PluginConfigurationState.PendingRestart : configUpdated ? PluginConfigurationState.Updated : PluginConfigurationState.PendingEngineUpdate;
                 reporter?.Report((state, plugin, default));
             }
             catch (Exception ex)

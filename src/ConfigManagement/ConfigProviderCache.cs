@@ -79,7 +79,7 @@ namespace Brarovo.Front.ConfigManagement
                        ?? CreateProvider(cacheId, info);
 
                provider = entry?.Provider;
-               internalCache[info.ModuleId] = entry;
+               internalCache[info.ModuleId] = entry ?? InternalCacheEntry.Empty;
             }
          }
          catch (Exception e)
