@@ -38,11 +38,11 @@ namespace Brarovo.Front.Api.iikoTransport.Client
                 switch (route)
                 {
                     case "/api/v1/front-plugins/get-settings":
-                        if (int.TryParse(id, out _))
+                        if (int.TryParse(id, out var moduleId))
                         {
                             var push = new JObject
                             {
-                                ["ModuleId"] = int.Parse(id),
+                                ["ModuleId"] = moduleId,
                                 ["SchemaHash"] = module?["SchemaHash"],
                                 ["Version"] = module?["Version"],
                                 ["ForceRestart"] = module?.Value<bool?>("ForceRestart") ?? false,
