@@ -33,7 +33,7 @@ namespace Brarovo.Front.ConfigManagement
         private readonly int[] suppressRemoteConfigPluginModules;
 
         public ConfigManager(string workDirPath)
-            : this(workDirPath, GetConfigurationServiceClient())
+            : this(workDirPath, GetConfigurationServiceClientFactory())
         {
         }
 
@@ -148,16 +148,16 @@ namespace Brarovo.Front.ConfigManagement
             this.ctsClientCreation.Dispose();
         }
 
-        private static IConfigurationServiceClientFactory GetConfigurationServiceClient()
+        private static IConfigurationServiceClientFactory GetConfigurationServiceClientFactory()
         {
-            var className = Environment.GetEnvironmentVariable("_CONFIGURATOR_ALT_CONF_SVC_CLIENT_FACTORY_ASM_PATH");
+            var assemblyPath = Environment.GetEnvironmentVariable("_CONFIGURATOR_ALT_CONF_SVC_CLIENT_FACTORY_ASM_PATH");
             var typeName = Environment.GetEnvironmentVariable("_CONFIGURATOR_ALT_CONF_SVC_CLIENT_FACTORY_TYPE");
 
             // Both variables must be non-blank. The path goes to Assembly.LoadFile, which needs an
             // absolute path. If the type is not found, the default factory is used.
-            if (!string.IsNullOrWhiteSpace(className) && !string.IsNullOrWhiteSpace(typeName))
+            if (!string.IsNullOrWhiteSpace(assemblyPath) && !string.IsNullOrWhiteSpace(typeName))
             {
-                var assembly = Assembly.LoadFile(className);
+                var assembly = Assembly.LoadFile(assemblyPath);
                 var type = System.Type.GetType($"{typeName}, {assembly.FullName}");
 
                 if (type != null)
@@ -187,36 +187,36 @@ namespace Brarovo.Front.ConfigManagement
                 var schema = provider.GetSchema();
                 // Built from the local provider's schema: engine version plus the MD5 hex as
                 // metadata.
-                var remoteHash = GetSchemaHash(schema);
+                var localHash = GetSchemaHash(schema);
 
                 // A hash the engine cannot parse means a newer format, so it waits for an engine
-                // update. A null hash passes on with currentHash null.
-                if (!NuGetVersion.TryParse(hash, out var currentHash) && hash != null)
+                // update. A null hash passes on with remoteHash null.
+                if (!NuGetVersion.TryParse(hash, out var remoteHash) && hash != null)
                 {
                     reporter?.Report((PluginConfigurationState.PendingEngineUpdate, plugin, default));
                     return;
                 }
 
-                if (IsHashChanged(remoteHash, currentHash))
+                if (IsHashChanged(localHash, remoteHash))
                 {
                     // NuGetVersion comparison ignores metadata, so this compares engine versions
                     // only.
-                    if (currentHash > remoteHash)
+                    if (remoteHash > localHash)
                     {
                         reporter?.Report((PluginConfigurationState.PendingEngineUpdate, plugin, default));
                         return;
                     }
 
                     // An unparsable version skips this check and goes on to the schema upload.
-                    if (FullPluginVersion.TryParse(version, out var providerVersion))
+                    if (FullPluginVersion.TryParse(version, out var remoteVersion))
                     {
-                        if (providerVersion > plugin.Version)
+                        if (remoteVersion > plugin.Version)
                         {
                             reporter?.Report((PluginConfigurationState.PendingPluginUpdate, plugin, default));
                             return;
                         }
 
-                        if (providerVersion == plugin.Version)
+                        if (remoteVersion == plugin.Version)
                         {
                             // If version is the same but the hash is still differ
                             // it means that the schema on the remote is outdated, so update it.
@@ -235,7 +235,7 @@ namespace Brarovo.Front.ConfigManagement
                     }
 
                     // Only the schema is published in this pass; no settings are applied.
-                    client.UpdateSchema(plugin.ModuleId, plugin.DisplayName, plugin.Version.ToString(), schema, remoteHash.ToFullString());
+                    client.UpdateSchema(plugin.ModuleId, plugin.DisplayName, plugin.Version.ToString(), schema, localHash.ToFullString());
                     return;
                 }
 
