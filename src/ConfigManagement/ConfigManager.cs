@@ -75,10 +75,6 @@ namespace Brarovo.Front.ConfigManagement
             Trace.TraceInformation("Connection with configuration service is established.");
 #pragma warning restore 618
 
-            // Progress captures the current SynchronizationContext, so reports may run on that
-            // context rather than on the caller's thread.
-            Progress<(PluginConfigurationState state, PluginDeploymentInfo info, UpdateStateContext stateContext)> internalReporter = null;
-
             void ReportState((PluginConfigurationState state, PluginDeploymentInfo info, UpdateStateContext stateContext) args)
             {
                 // Every state is sent to the service before it reaches the caller's reporter.
@@ -86,7 +82,9 @@ namespace Brarovo.Front.ConfigManagement
                 reporter?.Report((args.state, args.info));
             }
 
-            internalReporter = new Progress<(PluginConfigurationState state, PluginDeploymentInfo info, UpdateStateContext stateContext)>(ReportState);
+            // Progress captures the current SynchronizationContext, so reports may run on that
+            // context rather than on the caller's thread.
+            var internalReporter = new Progress<(PluginConfigurationState state, PluginDeploymentInfo info, UpdateStateContext stateContext)>(ReportState);
 
             void OnUpdateSettings(int id, string hash, string version, bool restart, JObject config, string overwriteToken)
             {

@@ -62,13 +62,13 @@ namespace Brarovo.Front.ConfigManagement
             lock (GetLockObject(info))
             {
                var cacheId = info.GetMVID();
-               (Guid Id, IPluginConfigurationProvider Provider, string _) =
+               (Guid id, IPluginConfigurationProvider cachedProvider, string _) =
                    internalCache.TryGetValue(info.ModuleId, out InternalCacheEntry entry) ? entry : InternalCacheEntry.Empty;
 
-               provider = Provider;
+               provider = cachedProvider;
                // A new MVID means the plugin binary changed, so the memory entry is ignored and
                // the provider is rebuilt.
-               if (provider != null && Id == cacheId)
+               if (provider != null && id == cacheId)
                {
                   return true;
                }
@@ -255,8 +255,7 @@ namespace Brarovo.Front.ConfigManagement
       private string GetCachedEntryFileName(PluginDeploymentInfo info)
       {
          // D12 zero-pads the module id; ModuleId 42 gives cache-000000000042.json.
-         string path = $@"{dataRoot}{Path.DirectorySeparatorChar}cache-{info.ModuleId:D12}.json";
-         return path;
+         return $@"{dataRoot}{Path.DirectorySeparatorChar}cache-{info.ModuleId:D12}.json";
       }
 
       private object GetLockObject(PluginDeploymentInfo info)

@@ -39,10 +39,9 @@ namespace Brarovo.Front.ConfigManagement.Extensions
          using (CancellationTokenRegistration registration = cancellationToken.Register(
             (s) => ((TaskCompletionSource<bool>)s).TrySetResult(true), sentinel))
          {
-            Task result = task;
             // The sentinel completes only on cancellation, so losing the race means the token was
             // cancelled.
-            if (result != await Task.WhenAny(task, sentinel.Task).ConfigureAwait(false))
+            if (task != await Task.WhenAny(task, sentinel.Task).ConfigureAwait(false))
             {
                cancellationToken.ThrowIfCancellationRequested();
             }
