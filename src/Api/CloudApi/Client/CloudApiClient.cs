@@ -24,16 +24,16 @@ namespace Brarovo.Front.Api.CloudApi.Client
             }
             catch (InvalidOperationException ex) when (ex.Message.Contains("ExceptionType: \"iikoTransport.ServiceClient.HttpUnsuccessfulStatusCodeException"))
             {
-                const string patern = "ExceptionBody: \"";
-                // -1 if patern don't enter into string
-                var patternIndex = ex.Message.IndexOf(patern, StringComparison.Ordinal);
+                const string pattern = "ExceptionBody: \"";
+                // -1 if pattern don't enter into string
+                var patternIndex = ex.Message.IndexOf(pattern, StringComparison.Ordinal);
                 // Without the body marker there is nothing to parse, so the original exception is
                 // rethrown unchanged.
                 if (patternIndex < 0)
                 {
                     throw;
                 }
-                var startIndex = patternIndex + patern.Length;
+                var startIndex = patternIndex + pattern.Length;
                 const string endString = "\"]";
                 // The body sits between the marker and a closing "] at the very end, e.g.
                 // ExceptionBody: "{...}"] yields {...}; this assumes the message ends with exactly

@@ -37,9 +37,8 @@ namespace Brarovo.Front.Api.CloudApi.Client
             {
                 try
                 {
-                    var todoRequest = new Api.iikoTransport.Contracts.Request(new iikoTransport.Contracts.CallSettings(request.CallSettings.CorrelationId, request.CallSettings.Timeout), request.Route, request.Body);
-                    var response = PluginContext.Operations.CallExternalOperation<Api.iikoTransport.Contracts.Request, Api.iikoTransport.Contracts.Response>(licenceModuleId, "iikoTransport", "Call", todoRequest, mainTerminal, null, null);
-                    return response;
+                    var transportRequest = new Api.iikoTransport.Contracts.Request(new iikoTransport.Contracts.CallSettings(request.CallSettings.CorrelationId, request.CallSettings.Timeout), request.Route, request.Body);
+                    return PluginContext.Operations.CallExternalOperation<Api.iikoTransport.Contracts.Request, Api.iikoTransport.Contracts.Response>(licenceModuleId, "iikoTransport", "Call", transportRequest, mainTerminal, null, null);
                 }
                 catch (ExternalOperationCallingException ex) when (ex.Reason== ExternalOperationCallingExceptionReason.AccessDenied)
                 {
@@ -108,16 +107,16 @@ namespace Brarovo.Front.Api.CloudApi.Client
         /// <summary>
         /// Выдает исключение типа HttpUnsuccessfulStatusCodeException сконвертированное из исключения сервера
         /// </summary>
-        public static HttpUnsuccessfulStatusCodeException GetHttpException(this Api.iikoTransport.Contracts.Response request)
+        public static HttpUnsuccessfulStatusCodeException GetHttpException(this Api.iikoTransport.Contracts.Response response)
         {
             // Ordinal match against the full assembly-qualified server name; any other spelling
             // returns null.
-            if (request.ExceptionType != HttpUnsuccessfulStatusCodeException.ServerClassName)
+            if (response.ExceptionType != HttpUnsuccessfulStatusCodeException.ServerClassName)
             {
                 return null;
             }
 
-            return request.Body.FromJson<HttpUnsuccessfulStatusCodeException>();
+            return response.Body.FromJson<HttpUnsuccessfulStatusCodeException>();
         }
     }
 }
