@@ -10,7 +10,7 @@ namespace Brarovo.Front.ConfigManagement
     public class AsyncLazy<T> : Lazy<Task<T>>
     {
         /// <summary>
-        /// Initializes a new instance of the <see cref="AsyncLazy`1"/> class
+        /// Initializes a new instance of the <see cref="AsyncLazy{T}"/> class
         /// by using the specified asynchronous delegate.
         /// </summary>
         /// <param name="valueFactory">Delegate to invoke to produce the lazily-initialized value when an attempt is made to retrieve <see cref="AsyncLazy{T}.Value"/> without it being previously initialized.</param>
@@ -20,7 +20,7 @@ namespace Brarovo.Front.ConfigManagement
         }
 
         /// <summary>
-        /// Initializes a new instance of the <see cref="AsyncLazy`1"/> class
+        /// Initializes a new instance of the <see cref="AsyncLazy{T}"/> class
         /// by using the specified delegate that creates a task.
         /// </summary>
         /// <param name="taskFactory">Delegate that creates a task to invoke to produce the lazily-initialized value when an attempt is made to retrieve <see cref="AsyncLazy{T}.Value"/> without it being previously initialized.</param>
