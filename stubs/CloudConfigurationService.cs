@@ -3,6 +3,7 @@
 using System.IO;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.iikoTransport.Contracts;
+using Brarovo.Front.Api.iikoTransport.Contracts.Exceptions;
 using iikoTransport.Utils;
 using Newtonsoft.Json.Linq;
 
@@ -16,17 +17,6 @@ namespace Brarovo.Front.Api.iikoTransport.Client
 
         private static string StorePath => Path.Combine(PluginContext.DataFolder, "cloud.json");
 
-        public static bool ExchangeDisabled
-        {
-            get
-            {
-                lock (Sync)
-                {
-                    return Load().Value<bool?>("ExchangeDisabled") == true;
-                }
-            }
-        }
-
         public static Response Handle(string route, string body)
         {
             var message = JObject.Parse(body);
@@ -34,6 +24,12 @@ namespace Brarovo.Front.Api.iikoTransport.Client
             lock (Sync)
             {
                 var store = Load();
+                // While the store says so, the transport refuses every call.
+                if (store.Value<bool?>("ExchangeDisabled") == true)
+                {
+                    return new Response(new { Message = "Exchange is disabled." }.ToJson(), typeof(ExchangeDisabledException).AssemblyQualifiedName);
+                }
+
                 var module = store[id] as JObject;
                 switch (route)
                 {

@@ -175,11 +175,6 @@ namespace Brarovo.Front.Api.iikoTransport.Client
     {
         public static Response Call(Request request)
         {
-            if (CloudConfigurationService.ExchangeDisabled)
-            {
-                return new Response(new { Message = "Exchange is disabled." }.ToJson(), typeof(ExchangeDisabledException).AssemblyQualifiedName);
-            }
-
             try
             {
                 return CloudConfigurationService.Handle(request.Route, request.Body);
